@@ -9,7 +9,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -195,7 +194,7 @@ namespace PPWPMath
 
         private void GarteLix_OnCameraError(CameraError error)
         {
-            if (error == CameraError.UsageNotSupported)
+            if (error == CameraError.NotSupported)
             {
                 mNotSupported.Visibility = System.Windows.Visibility.Visible;
                 mGarteLix.Visibility = System.Windows.Visibility.Collapsed;
@@ -298,7 +297,7 @@ namespace PPWPMath
 
             // update viewfinder
             mViewfinder.DefaultQuad = new Quadrilateral(tl, tr, bl, br);
-            mViewfinder.DisplayPosition(tl, tr, bl, br, DetectionStatus.Success, animate);
+            mViewfinder.DisplayPosition(tl, tr, bl, br, DetectionStatus.SUCCESS, animate);
 
             // update overlay shapes (all four sides)
             mRectTop.Height = tl.Y;

@@ -156,7 +156,7 @@ namespace SolnoDor.UserControls
             if (PageOrientation == PageOrientation.PortraitUp || PageOrientation == PageOrientation.PortraitDown)
             {
                     
-                if (PreviewScale == CameraPreviewScale.AspectRatio)
+                if (PreviewScale == CameraPreviewScale.Uniform)
                 {
                     mTopMargin = mBottomMargin = 0;
                     // Letterboxing in portrait shows up as side margins; a negative value means
@@ -177,7 +177,7 @@ namespace SolnoDor.UserControls
             else if (PageOrientation == PageOrientation.LandscapeLeft || PageOrientation == PageOrientation.LandscapeRight)
             {
                     
-                if (PreviewScale == CameraPreviewScale.AspectRatio)
+                if (PreviewScale == CameraPreviewScale.Uniform)
                 {
                     mLeftMargin = mRightMargin = 0;
                     // Letterboxing in landscape shows up as top and bottom margins.

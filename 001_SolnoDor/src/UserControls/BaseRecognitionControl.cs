@@ -101,7 +101,7 @@ namespace SolnoDor.UserControls
                 // Steps run in order: clear recognizer state, show the default FAIL target,
                 // restart frame grabbing, and then prepare the recognizer for the next frame.
                 ResetRecognitionState();
-                SetDefaultTarget(Hardware.Camera.DetectionStatus.FAIL);
+                SetDefaultTarget(DetectionStatus.FAIL);
                 ResumeFrameGrabbing(Hardware.Camera.ResumeGrabberCaller.RecognitionCallback);
                 PrepareForNextRecognition();
                 IsScanningPaused = false;
@@ -117,7 +117,7 @@ namespace SolnoDor.UserControls
             // sees the pause and does not queue the frame.
             IsScanningPaused = true;
             PauseFrameGrabbing();
-            SetDefaultTarget(Hardware.Camera.DetectionStatus.FAIL);
+            SetDefaultTarget(DetectionStatus.FAIL);
         }
 
         /// <summary>

@@ -293,7 +293,7 @@ namespace SolnoDor.UserControls {
 		public void DisplayPosition(Point upperLeft, Point upperRight, Point lowerLeft, Point lowerRight, DetectionStatus detectionStatus, bool animated = true) {
 
 			// Any status other than Success uses the default color.
-			if (detectionStatus == DetectionStatus.Success) {
+			if (detectionStatus == DetectionStatus.SUCCESS) {
 				mTargetColor = mDetectedColor;
 			} else  {
 				mTargetColor = mDefaultColor;

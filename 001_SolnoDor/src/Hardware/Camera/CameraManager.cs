@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Windows.Phone.Media.Capture;
 using Microsoft.Devices;
 
-using SolnoDor.Util;
 using SolnoDor.Hardware.Accelerometer;
 using SolnoDor.Hardware.Camera.Focus;
 using SolnoDor.Hardware.Camera.Strategy;

@@ -1,8 +1,6 @@
 using Windows.Foundation;
 using Windows.Phone.Media.Capture;
-using Windows.Storage.Streams;
 
-using SolnoDor.Util;
 using SolnoDor.Hardware.Accelerometer;
 using SolnoDor.Hardware.Camera.Focus;
 
@@ -59,6 +57,15 @@ namespace SolnoDor.Hardware.Camera
        // Frame delivery starts only after StartCameraPreview has bound the brush and the focus
        // manager.
        mCamera.PreviewFrameAvailable += mCamera_PreviewFrameAvailable;
+    }
+
+    protected override void OnCameraClosing()
+    {
+       // Undoes CameraPreviewStarted, so no frame is delivered once the camera is closing.
+       if (mCamera != null)
+       {
+           mCamera.PreviewFrameAvailable -= mCamera_PreviewFrameAvailable;
+       }
     }
 
     void mCamera_PreviewFrameAvailable(ICameraCaptureDevice sender, object args)

@@ -4,16 +4,12 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using Windows.Foundation;
 using Windows.Phone.Media.Capture;
-using Windows.Storage.Streams;
-using Com.Gardadex;
 using SolnoDor;
 using SolnoDor.Hardware.Camera;
 using SolnoDor.Recognition;
-using SolnoDor.Info;
 
 namespace SolnoDor.UserControls.GarteLix
 {
