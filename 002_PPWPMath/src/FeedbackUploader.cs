@@ -84,7 +84,8 @@ public class FeedbackUploader
 
     public void WriteMultipartObject(Stream stream, object data)
     {
-        StreamWriter writer = new StreamWriter(stream);
+        // Multipart lines end in CRLF (the phone's line ending), whatever the platform's own is.
+        StreamWriter writer = new StreamWriter(stream) { NewLine = "\r\n" };
         if (data != null)
         {
             // Data is assumed to be a Dictionary<string, object>; any other type yields null here

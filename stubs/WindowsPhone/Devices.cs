@@ -98,7 +98,8 @@ namespace Windows.Phone.Media.Capture
             {
                 throw new ArgumentException("No camera at " + sensor);
             }
-            return Task.FromResult(new PhotoCaptureDevice(sensor));
+            // Opening takes a while: the caller's code after the await runs later, after the current layout.
+            return Task.Run(() => new PhotoCaptureDevice(sensor));
         }
 
         public Size PreviewResolution { get; private set; }

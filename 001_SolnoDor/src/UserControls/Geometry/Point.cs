@@ -147,7 +147,7 @@ namespace SolnoDor.UserControls.Geometry {
         }
 
         public void Log() {
-            SolnoDor.Log.Debug("Point ({0}, {1})", mX, mY);
+            SolnoDor.Log.Debug("Point ({0}, {1})", mX, mY).Write();
         }
 
         public float X {

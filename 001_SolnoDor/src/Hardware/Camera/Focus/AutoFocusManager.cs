@@ -97,7 +97,7 @@ namespace SolnoDor.Hardware.Camera.Focus {
                 // touching the camera.
                 if (!force && mFocused) {
                     if (mFocused) {
-                        Log.Info("Frame should be focused...");  
+                        Log.Info("Frame should be focused...").Write();  
                         userCallback.OnAutoFocus(true, mCamera);
                     }
                     return;
@@ -111,12 +111,12 @@ namespace SolnoDor.Hardware.Camera.Focus {
                     // requests are ignored until SetCamera clears it.
                     mAutofocusInProgress = true;
 
-                    Log.Info("Requesting autofocus...");
+                    Log.Info("Requesting autofocus...").Write();
                     try {
                         if (mCamera != null && userCallback != null && mCameraManager != null && mCameraManager.IsPreviewActive()) {
                             CameraFocusStatus focusStatus = await mCamera.FocusAsync();
                             if (focusStatus == CameraFocusStatus.Locked) {
-                                Log.Info("Focus locked");
+                                Log.Info("Focus locked").Write();
                                 // A pending invalidation timer is removed so that OnAutoFocus can
                                 // start a fresh full interval.
                                 if (mTimer != null) {
@@ -125,14 +125,14 @@ namespace SolnoDor.Hardware.Camera.Focus {
                                 }
                                 userCallback.OnAutoFocus(true, mCamera);
                             } else {
-                                Log.Info("Focus failed");
+                                Log.Info("Focus failed").Write();
                                 mFocused = false;
                                 userCallback.OnAutoFocus(false, mCamera);
                             }
                         }
 
                     } catch (Exception e) {
-                        Log.Info("Autofocus failed due to exception: {0}", e.Message);
+                        Log.Info("Autofocus failed due to exception: {0}", e.Message).Write();
                     }
                 }
             }
@@ -175,7 +175,7 @@ namespace SolnoDor.Hardware.Camera.Focus {
                 mTimer.Interval = TimeSpan.FromMilliseconds(AF_TIMEOUT_INTERVAL);
                 mTimer.Tick += new EventHandler(mTimer_Tick);
                 mTimer.Start();
-                Log.Info("Focus timer set");
+                Log.Info("Focus timer set").Write();
             }
         }
 
@@ -183,7 +183,7 @@ namespace SolnoDor.Hardware.Camera.Focus {
         /// Called when timer has fired. Invalidates focus.
         /// </summary>
         void mTimer_Tick(object sender, EventArgs e) {
-            Log.Info("Invalidating focus");
+            Log.Info("Invalidating focus").Write();
             // Clearing mFocused lets the next unforced DoAutofocus run a real focus again.
             mFocused = false;
 
