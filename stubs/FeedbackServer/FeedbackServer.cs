@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace FeedbackServer
@@ -49,9 +50,9 @@ namespace FeedbackServer
         {
             string url = args.Length > 0 ? args[0] : "http://127.0.0.1:5080";
             string folder = args.Length > 1 ? args[1] : "feedback-uploads";
-            Start(url, folder);
+            WebApplication app = Start(url, folder);
             Console.WriteLine("[server] feedback endpoint at {0}, uploads saved in {1}", url, Path.GetFullPath(folder));
-            Thread.Sleep(Timeout.Infinite);
+            app.WaitForShutdown();
         }
     }
 }

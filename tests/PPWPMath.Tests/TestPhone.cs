@@ -46,13 +46,24 @@ namespace PPWPMath.Tests
         public static string Run(params string[] commands)
         {
             Start();
-            int from = Printed.Length;
+            int mark = Mark;
             foreach (string command in commands)
             {
                 shell.Run(command);
             }
             Assert.Null(Phone.Crash);
-            return Printed.Substring(from);
+            return Since(mark);
+        }
+
+        /// <summary>Where the printed lines stand now.</summary>
+        public static int Mark
+        {
+            get { return Printed.Length; }
+        }
+
+        public static string Since(int mark)
+        {
+            return Printed.Substring(mark);
         }
 
         /// <summary>Goes back to the main page and waits until the camera control there is working again.</summary>
