@@ -92,7 +92,6 @@ namespace System.Windows.Controls
         public bool IsEnabled { get; set; }
         public double FontSize { get; set; }
         public FontFamily FontFamily { get; set; }
-        public FontWeight FontWeight { get; set; }
         public Brush Foreground { get; set; }
         public Brush Background { get; set; }
 
@@ -177,11 +176,6 @@ namespace System.Windows.Controls
         public static void SetRow(FrameworkElement element, int value)
         {
             element.Attached["Grid.Row"] = value;
-        }
-
-        public static int GetRow(FrameworkElement element)
-        {
-            return element.GetAttached("Grid.Row", 0);
         }
     }
 
@@ -278,7 +272,6 @@ namespace System.Windows.Controls
             }
         }
 
-        public Brush Background { get; set; }
         public Brush BorderBrush { get; set; }
         public Thickness BorderThickness { get; set; }
 
@@ -300,7 +293,6 @@ namespace System.Windows.Controls
 
         public InlineCollection Inlines { get; private set; }
         public double FontSize { get; set; }
-        public FontFamily FontFamily { get; set; }
         public FontWeight FontWeight { get; set; }
         public Brush Foreground { get; set; }
         public TextWrapping TextWrapping { get; set; }
@@ -373,7 +365,7 @@ namespace System.Windows.Controls
 
     public class ScrollViewer : ContentControl
     {
-        public double VerticalOffset { get; private set; }
+        internal double VerticalOffset { get; private set; }
 
         public void ScrollToVerticalOffset(double offset)
         {
@@ -400,7 +392,6 @@ namespace System.Windows.Controls
 
     public class HyperlinkButton : ButtonBase
     {
-        public Uri NavigateUri { get; set; }
     }
 
     public class SelectionChangedEventArgs : RoutedEventArgs
@@ -545,7 +536,6 @@ namespace System.Windows.Documents
 {
     public class TextElement : DependencyObject
     {
-        public double FontSize { get; set; }
         public FontWeight FontWeight { get; set; }
         public Brush Foreground { get; set; }
     }
@@ -570,13 +560,12 @@ namespace System.Windows.Input
     {
     }
 
-    public enum Key { None, Enter, Escape, Space, Back, Unknown }
+    public enum Key { None, Enter }
 
     public class KeyEventArgs : RoutedEventArgs
     {
         public KeyEventArgs(Key key) { Key = key; }
         public Key Key { get; private set; }
-        public bool Handled { get; set; }
     }
 
     public delegate void KeyEventHandler(object sender, KeyEventArgs e);
@@ -603,15 +592,11 @@ namespace System.Windows.Navigation
 
     public class NavigationEventArgs : EventArgs
     {
-        public NavigationEventArgs(object content, Uri uri, NavigationMode mode)
+        public NavigationEventArgs(NavigationMode mode)
         {
-            Content = content;
-            Uri = uri;
             NavigationMode = mode;
         }
 
-        public object Content { get; private set; }
-        public Uri Uri { get; private set; }
         public NavigationMode NavigationMode { get; private set; }
     }
 
@@ -619,13 +604,11 @@ namespace System.Windows.Navigation
 
     public class NavigationFailedEventArgs : EventArgs
     {
-        public NavigationFailedEventArgs(Uri uri, Exception exception)
+        public NavigationFailedEventArgs(Exception exception)
         {
-            Uri = uri;
             Exception = exception;
         }
 
-        public Uri Uri { get; private set; }
         public Exception Exception { get; private set; }
         public bool Handled { get; set; }
     }
@@ -640,7 +623,7 @@ namespace System.Windows.Navigation
             Content = content;
         }
 
-        public Uri Source { get; private set; }
+        internal Uri Source { get; private set; }
         internal object Content { get; private set; }
     }
 
@@ -671,8 +654,6 @@ namespace System.Windows.Data
 {
     public class Binding
     {
-        public Binding() { }
-        public Binding(string path) { Path = new PropertyPath(path); }
         public PropertyPath Path { get; set; }
         public object Source { get; set; }
     }

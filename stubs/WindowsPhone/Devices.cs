@@ -209,7 +209,7 @@ namespace Microsoft.Devices.Sensors
     }
 
     /// <summary>A phone lying still: each reading is gravity alone, delivered every TimeBetweenUpdates.</summary>
-    public class Accelerometer : IDisposable
+    public class Accelerometer
     {
         private Timer timer;
 
@@ -240,11 +240,6 @@ namespace Microsoft.Devices.Sensors
                 timer.Dispose();
                 timer = null;
             }
-        }
-
-        public void Dispose()
-        {
-            Stop();
         }
     }
 }
@@ -285,7 +280,7 @@ namespace Microsoft.Xna.Framework.Audio
             Duration = duration;
         }
 
-        public TimeSpan Duration { get; private set; }
+        internal TimeSpan Duration { get; private set; }
         internal int SampleRate { get; private set; }
         internal int Channels { get; private set; }
 

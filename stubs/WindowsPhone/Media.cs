@@ -33,7 +33,6 @@ namespace System.Windows.Media
     public static class Colors
     {
         public static Color Transparent { get { return Color.FromArgb(0, 255, 255, 255); } }
-        public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
         public static Color White { get { return Color.FromArgb(255, 255, 255, 255); } }
         public static Color Gray { get { return Color.FromArgb(255, 128, 128, 128); } }
         public static Color Red { get { return Color.FromArgb(255, 255, 0, 0); } }
@@ -49,9 +48,6 @@ namespace System.Windows.Media
 
     public class Brush : DependencyObject
     {
-        public Brush() { Opacity = 1.0; }
-        public double Opacity { get; set; }
-        public Transform Transform { get; set; }
         public Transform RelativeTransform { get; set; }
     }
 
@@ -279,17 +275,11 @@ namespace System.Windows.Media.Animation
 
     public interface IEasingFunction
     {
-        double Ease(double normalizedTime);
     }
 
     public abstract class EasingFunctionBase : DependencyObject, IEasingFunction
     {
         public EasingMode EasingMode { get; set; }
-
-        public double Ease(double normalizedTime)
-        {
-            return normalizedTime;
-        }
     }
 
     public class SineEase : EasingFunctionBase
@@ -313,7 +303,7 @@ namespace System.Windows.Media.Animation
     public struct RepeatBehavior
     {
         public RepeatBehavior(double count) : this() { Count = count; }
-        public double Count { get; private set; }
+        internal double Count { get; private set; }
     }
 
     public class Timeline : DependencyObject
@@ -378,11 +368,6 @@ namespace System.Windows.Media.Animation
         public static void SetTargetName(Timeline element, string name)
         {
             element.TargetName = name;
-        }
-
-        public static string GetTargetName(Timeline element)
-        {
-            return element.TargetName;
         }
 
         public static void SetTargetProperty(Timeline element, PropertyPath path)

@@ -107,7 +107,7 @@ namespace Microsoft.Phone.Controls
             }
             catch (Exception ex)
             {
-                NavigationFailedEventArgs args = new NavigationFailedEventArgs(source, ex is TargetInvocationException ? ex.InnerException : ex);
+                NavigationFailedEventArgs args = new NavigationFailedEventArgs(ex is TargetInvocationException ? ex.InnerException : ex);
                 if (NavigationFailed != null)
                 {
                     NavigationFailed(this, args);
@@ -130,13 +130,13 @@ namespace Microsoft.Phone.Controls
             PhoneApplicationPage old = Content as PhoneApplicationPage;
             if (old != null)
             {
-                old.RaiseNavigatedFrom(new NavigationEventArgs(page, source, mode));
+                old.RaiseNavigatedFrom(new NavigationEventArgs(mode));
             }
             currentUri = source;
             Content = page;
             page.NavigationService = NavigationService;
             page.Orientation = page.Supports(WindowsPhone.Phone.Orientation) ? WindowsPhone.Phone.Orientation : PageOrientation.PortraitUp;
-            NavigationEventArgs args = new NavigationEventArgs(page, source, mode);
+            NavigationEventArgs args = new NavigationEventArgs(mode);
             page.RaiseNavigatedTo(args);
             if (Navigated != null)
             {
@@ -200,7 +200,7 @@ namespace Microsoft.Phone.Controls
 
         public event SelectionChangedEventHandler SelectionChanged;
 
-        public object SelectedItem
+        private object SelectedItem
         {
             get { return selectedIndex >= 0 ? ShownItems[selectedIndex] : null; }
         }
@@ -295,13 +295,7 @@ namespace Microsoft.Phone.Shell
 
     public class ApplicationBarMenuItem
     {
-        public ApplicationBarMenuItem()
-        {
-            IsEnabled = true;
-        }
-
         public string Text { get; set; }
-        public bool IsEnabled { get; set; }
         public event EventHandler Click;
 
         internal void RaiseClick()
@@ -317,10 +311,7 @@ namespace Microsoft.Phone.Shell
     {
         public ApplicationBarIconButton(Uri iconUri)
         {
-            IconUri = iconUri;
         }
-
-        public Uri IconUri { get; set; }
     }
 
     public enum IdleDetectionMode { Enabled, Disabled }
@@ -371,11 +362,6 @@ namespace Microsoft.Phone.Shell
         public static void SetIsVisible(DependencyObject element, bool isVisible)
         {
             element.Attached["SystemTray.IsVisible"] = isVisible;
-        }
-
-        public static bool GetIsVisible(DependencyObject element)
-        {
-            return element.GetAttached("SystemTray.IsVisible", true);
         }
     }
 

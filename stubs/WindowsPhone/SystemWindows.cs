@@ -69,9 +69,8 @@ namespace System.Windows
 
     public struct Duration
     {
-        public Duration(TimeSpan timeSpan) : this() { TimeSpan = timeSpan; HasTimeSpan = true; }
+        public Duration(TimeSpan timeSpan) : this() { TimeSpan = timeSpan; }
         public TimeSpan TimeSpan { get; private set; }
-        public bool HasTimeSpan { get; private set; }
         public static implicit operator Duration(TimeSpan timeSpan) { return new Duration(timeSpan); }
     }
 
@@ -96,8 +95,8 @@ namespace System.Windows
     public enum FlowDirection { LeftToRight, RightToLeft }
     public enum TextWrapping { NoWrap, Wrap }
     public enum TextAlignment { Center, Left, Right, Justify }
-    public enum MessageBoxButton { OK, OKCancel }
-    public enum MessageBoxResult { None, OK, Cancel }
+    public enum MessageBoxButton { OK }
+    public enum MessageBoxResult { OK }
 
     public class PropertyPath
     {
@@ -149,11 +148,6 @@ namespace System.Windows
 
     public static class MessageBox
     {
-        public static MessageBoxResult Show(string messageBoxText)
-        {
-            return Show(messageBoxText, "", MessageBoxButton.OK);
-        }
-
         public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
         {
             WindowsPhone.Phone.Print("[msgbox] " + caption + ": " + messageBoxText + " [OK]");
@@ -174,19 +168,13 @@ namespace System.Windows
 
     public class UIElement : DependencyObject
     {
-        private Visibility visibility;
-
         public UIElement()
         {
             Opacity = 1.0;
             IsHitTestVisible = true;
         }
 
-        public Visibility Visibility
-        {
-            get { return visibility; }
-            set { visibility = value; }
-        }
+        public Visibility Visibility { get; set; }
 
         public double Opacity { get; set; }
         public Transform RenderTransform { get; set; }
@@ -271,8 +259,6 @@ namespace System.Windows
 
         public double ActualWidth { get { return ActualSize.Width; } }
         public double ActualHeight { get { return ActualSize.Height; } }
-
-        public DependencyObject Parent { get { return VisualParent; } }
 
         /// <summary>Inherited from the parent unless set on this element.</summary>
         public object DataContext
@@ -514,11 +500,9 @@ namespace System.Windows.Markup
 {
     public class XmlLanguage
     {
-        public string IetfLanguageTag { get; private set; }
-
         public static XmlLanguage GetLanguage(string ietfLanguageTag)
         {
-            return new XmlLanguage { IetfLanguageTag = ietfLanguageTag };
+            return new XmlLanguage();
         }
     }
 
