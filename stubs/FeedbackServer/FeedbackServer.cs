@@ -37,11 +37,11 @@ namespace FeedbackServer
             }
             string target = Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Interlocked.Increment(ref uploads));
             Directory.CreateDirectory(target);
-            File.WriteAllText(Path.Combine(target, "build.txt"), form["build"].ToString().Trim());
             using (FileStream file = File.Create(Path.Combine(target, "feedback.zip")))
             {
                 await zip.CopyToAsync(file);
             }
+            File.WriteAllText(Path.Combine(target, "build.txt"), form["build"].ToString().Trim());
             Console.WriteLine("[server] upload from {0}: {1} bytes saved in {2}", form["build"].ToString().Trim(), zip.Length, target);
             return Results.Ok();
         }

@@ -48,6 +48,7 @@ namespace PPWPMath.Tests
         public EngineTests()
         {
             // The app leaves its camera page, so only this test's bridge recognizes frames.
+            TestPhone.Home();
             TestPhone.Run("tap about");
             RecognizerSettings settings = new RecognizerSettings();
             bridge = (NativeRecognizerBridge)Activator.CreateInstance(typeof(NativeRecognizerBridge), true);

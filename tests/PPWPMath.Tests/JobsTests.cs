@@ -92,12 +92,18 @@ namespace PPWPMath.Tests
         {
             MainPage main = TestPhone.Home();
             double top = Phone.Invoke(() => main.mRectTop.Height);
-            TestPhone.Run("rotate LandscapeLeft");
-            Assert.Equal(PageOrientation.LandscapeLeft, Phone.Invoke(() => main.mGarteLix.PageOrientation));
-            Assert.Equal(800, Phone.Invoke(() => main.mResultCanvas.ActualWidth));
-            // The scan window turns with the phone: its top edge becomes its left edge.
-            Assert.Equal(top, Phone.Invoke(() => main.mRectLeft.Width), 3);
-            TestPhone.Run("rotate PortraitUp");
+            try
+            {
+                TestPhone.Run("rotate LandscapeLeft");
+                Assert.Equal(PageOrientation.LandscapeLeft, Phone.Invoke(() => main.mGarteLix.PageOrientation));
+                Assert.Equal(800, Phone.Invoke(() => main.mResultCanvas.ActualWidth));
+                // The scan window turns with the phone: its top edge becomes its left edge.
+                Assert.Equal(top, Phone.Invoke(() => main.mRectLeft.Width), 3);
+            }
+            finally
+            {
+                TestPhone.Run("rotate PortraitUp");
+            }
             Assert.Equal(24, Phone.Invoke(() => main.mRectLeft.Width), 3);
         }
 
@@ -173,7 +179,7 @@ namespace PPWPMath.Tests
             TestPhone.Run("tap feedback");
             Assert.True(Element<Button>("mButtonSend").IsEnabled);
             TestPhone.Run("type mComment the 9 was a 4", "tap mButtonSend");
-            TestPhone.WaitFor(() => Directory.Exists(folder) && Directory.GetFiles(folder, "feedback.zip", SearchOption.AllDirectories).Any());
+            TestPhone.WaitFor(() => Directory.Exists(folder) && Directory.GetFiles(folder, "build.txt", SearchOption.AllDirectories).Any());
             using (ZipArchive zip = ZipFile.OpenRead(Directory.GetFiles(folder, "feedback.zip", SearchOption.AllDirectories).Single()))
             {
                 Assert.Equal(new[] { "description.json", "fullimage.jpg", "roiimage.jpg" }, zip.Entries.Select(e => e.Name));

@@ -51,7 +51,7 @@ namespace PPWPMath.Tests
             {
                 shell.Run(command);
             }
-            Assert.Null(Phone.Crash);
+            Assert.True(Phone.Crash == null, "" + Phone.Crash);
             return Since(mark);
         }
 
@@ -66,7 +66,7 @@ namespace PPWPMath.Tests
             return Printed.Substring(mark);
         }
 
-        /// <summary>Goes back to the main page and waits until the camera control there is working again.</summary>
+        /// <summary>Goes back to the main page and waits until its camera control is working again (the page sets macro mode then).</summary>
         public static MainPage Home()
         {
             Start();
@@ -75,7 +75,7 @@ namespace PPWPMath.Tests
                 Run("back");
             }
             MainPage main = (MainPage)Phone.Invoke(() => Shell.Page);
-            WaitFor(() => main.mGarteLix.IsInitialized);
+            WaitFor(() => main.mGarteLix.MacroMode);
             return main;
         }
 

@@ -143,7 +143,7 @@ namespace SolnoDor.UserControls
 
         /// <summary>
         /// Margins are the gaps between the control and the scaled preview on each side, equal on
-        /// opposite sides. Example in portrait with AspectRatio: a 480x800 control and an 800x480
+        /// opposite sides. Example in portrait with Uniform: a 480x800 control and an 800x480
         /// preview give scale 1.667, so left and right are (int)(0.5 * (480 - 800 / 1.667)) = 0.
         /// Margins are left unchanged for any other orientation or scale mode, and a zero preview
         /// height gives an infinite scale.
