@@ -228,12 +228,6 @@ namespace System.Windows.Controls
 
         public Orientation Orientation { get; set; }
 
-        protected override Size ArrangeOverride(Size finalSize)
-        {
-            offset = 0;
-            return base.ArrangeOverride(finalSize);
-        }
-
         internal override void Arrange(Size available, Point position)
         {
             offset = 0;
