@@ -58,6 +58,9 @@ namespace PhoneHost
                     case "wait":
                         Phone.Wait(int.Parse(arg, CultureInfo.InvariantCulture));
                         break;
+                    case "shake":
+                        Phone.Shake(int.Parse(arg, CultureInfo.InvariantCulture));
+                        break;
                     case "show":
                         Phone.Invoke(Show);
                         break;

@@ -1,6 +1,6 @@
 // Stand-in for the phone's hardware and storage APIs: camera (Windows.Phone.Media.Capture, Microsoft.Devices),
 // accelerometer, XNA sound, and the isolated-store application settings.
-// A plain device: a back camera with focus whose preview is a synthetic frame, and a phone lying still.
+// A plain device: a back camera with focus whose preview is a synthetic frame, and a phone lying still unless shaken.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -208,10 +208,14 @@ namespace Microsoft.Devices.Sensors
         public Vector3 Acceleration { get; internal set; }
     }
 
-    /// <summary>A phone lying still: each reading is gravity alone, delivered every TimeBetweenUpdates.</summary>
+    /// <summary>
+    /// A phone lying still: each reading is gravity alone, delivered every TimeBetweenUpdates. While the phone is shaken
+    /// (WindowsPhone.Phone.Shake), a sideways push of half a g changes direction from one reading to the next.
+    /// </summary>
     public class Accelerometer
     {
         private Timer timer;
+        private int readings;
 
         public static bool IsSupported { get { return true; } }
 
@@ -228,7 +232,8 @@ namespace Microsoft.Devices.Sensors
                 EventHandler<SensorReadingEventArgs<AccelerometerReading>> handler = CurrentValueChanged;
                 if (handler != null && timer != null)
                 {
-                    handler(this, new SensorReadingEventArgs<AccelerometerReading> { SensorReading = new AccelerometerReading { Acceleration = new Vector3(0, 0, -1) } });
+                    float push = WindowsPhone.Phone.Shaking ? (++readings % 2 == 0 ? 0.5f : -0.5f) : 0;
+                    handler(this, new SensorReadingEventArgs<AccelerometerReading> { SensorReading = new AccelerometerReading { Acceleration = new Vector3(push, 0, -1) } });
                 }
             }, null, period, period);
         }

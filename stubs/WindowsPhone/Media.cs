@@ -1,5 +1,6 @@
 // Stand-in for the phone's Silverlight media: colours, brushes, transforms, geometry, shapes, bitmaps, animations.
-// No renderer: a bitmap render fills with the element's background colour; an animation sets its end value.
+// No renderer: a bitmap render fills with the element's background colour and prints its texts; an animation
+// sets its end value.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -227,9 +228,15 @@ namespace System.Windows.Media.Imaging
 
         public int[] Pixels { get; private set; }
 
-        /// <summary>No renderer: the bitmap takes the element's background colour.</summary>
+        /// <summary>
+        /// No renderer: the bitmap takes the element's background colour, and a [render] line gives its size and the
+        /// text of each TextBlock in the element, in order.
+        /// </summary>
         public void Render(UIElement element, Transform transform)
         {
+            List<string> texts = new List<string>();
+            CollectTexts(element, texts);
+            WindowsPhone.Phone.Print(string.Format("[render] {0}x{1}{2}", PixelWidth, PixelHeight, string.Concat(texts)));
             Brush background = element is Panel ? ((Panel)element).Background : element is Control ? ((Control)element).Background : null;
             SolidColorBrush solid = background as SolidColorBrush;
             if (solid == null)
@@ -241,6 +248,19 @@ namespace System.Windows.Media.Imaging
             for (int i = 0; i < Pixels.Length; i++)
             {
                 Pixels[i] = argb;
+            }
+        }
+
+        private static void CollectTexts(UIElement element, List<string> texts)
+        {
+            TextBlock textBlock = element as TextBlock;
+            if (textBlock != null)
+            {
+                texts.Add(" \"" + textBlock.Text + "\"");
+            }
+            foreach (UIElement child in element.VisualChildren)
+            {
+                CollectTexts(child, texts);
             }
         }
 

@@ -1,5 +1,5 @@
 // Stand-in for the phone itself, as the phone shell (stubs/PhoneHost) and the tests drive it: the UI thread,
-// the screen and its orientation, whether there is a camera, and where printed lines go.
+// the screen and its orientation, whether there is a camera, whether it is shaken, and where printed lines go.
 using System;
 using System.IO;
 using System.Runtime.ExceptionServices;
@@ -15,6 +15,7 @@ namespace WindowsPhone
     {
         private static readonly object printLock = new object();
         private static TextWriter output = Console.Out;
+        private static volatile bool shaking;
 
         static Phone()
         {
@@ -134,6 +135,23 @@ namespace WindowsPhone
         {
             Thread.Sleep(milliseconds);
             Invoke(() => { });
+        }
+
+        /// <summary>True while the phone is being shaken; the accelerometer then reports it moving.</summary>
+        internal static bool Shaking { get { return shaking; } }
+
+        /// <summary>Lets the phone run for a while, as Wait does, while it is shaken; then it lies still again.</summary>
+        public static void Shake(int milliseconds)
+        {
+            shaking = true;
+            try
+            {
+                Wait(milliseconds);
+            }
+            finally
+            {
+                shaking = false;
+            }
         }
 
         /// <summary>The app's manifest (WMAppManifest.xml, installed beside the app).</summary>

@@ -77,6 +77,24 @@ namespace PPWPMath.Tests
         }
 
         [Fact]
+        public void ShakingHidesTheResultUntilThePhoneIsStill()
+        {
+            MainPage main = TestPhone.Home();
+            string expression = "mul(const(6);sub(const(9);const(2)))";
+            TestPhone.Run("scan " + expression);
+            TestPhone.WaitFor(() => MainPage.LastMathResult != null && MainPage.LastMathResult.Expression == expression && main.mResultCanvas.Children.Count > 0);
+            int count = Phone.Invoke(() => main.HistoryItems.Count);
+            int mark = TestPhone.Mark;
+            TestPhone.Run("shake 1000");
+            Assert.Empty(Phone.Invoke(() => main.mResultCanvas.Children));
+            TestPhone.Run("wait 1500");
+            Assert.NotEmpty(Phone.Invoke(() => main.mResultCanvas.Children));
+            TestPhone.Run("scan");
+            Assert.DoesNotContain("[sound]", TestPhone.Since(mark));
+            Assert.Equal(count, Phone.Invoke(() => main.HistoryItems.Count));
+        }
+
+        [Fact]
         public void DragResizesTheScanWindow()
         {
             MainPage main = TestPhone.Home();
@@ -225,8 +243,12 @@ namespace PPWPMath.Tests
         public void BackgroundAgentUpdatesTheTileImages()
         {
             TestPhone.Home();
+            Scan("sub(const(8);const(5))");
             string printed = TestPhone.Run("agent");
             Assert.Contains("[agent] " + TileUpdateAgent.PeriodicTaskName + " invoked", printed);
+            string texts = string.Format("\"{0}\" \"scans this week\" \"just now\" \"since last scan\"", IsolatedStorageSettings.ApplicationSettings[TileUpdateAgent.StatsCount]);
+            Assert.Contains("[render] 159x159 " + texts, printed);
+            Assert.Contains("[render] 336x336 " + texts, printed);
             Assert.Contains("[tile] Title=PPWPMath", printed);
             Assert.Contains("[agent] " + TileUpdateAgent.PeriodicTaskName + " completed", printed);
             using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
