@@ -118,22 +118,9 @@ namespace PhoneHost
             return true;
         }
 
-        /// <summary>The page's elements, depth first, as the screen holds them.</summary>
-        public static IEnumerable<UIElement> Tree(UIElement root)
-        {
-            yield return root;
-            foreach (UIElement child in root.VisualChildren)
-            {
-                foreach (UIElement element in Tree(child))
-                {
-                    yield return element;
-                }
-            }
-        }
-
         public static FrameworkElement Find(string name)
         {
-            return Tree(Page).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == name);
+            return Phone.Tree(Page).OfType<FrameworkElement>().FirstOrDefault(e => e.Name == name);
         }
 
         private static void Element(string name, Action<FrameworkElement> action)
@@ -157,7 +144,7 @@ namespace PhoneHost
                 item.RaiseClick();
                 return;
             }
-            element = element ?? Tree(Page).OfType<FrameworkElement>().FirstOrDefault(e => Text(e) == target && Shown(e));
+            element = element ?? Phone.Tree(Page).OfType<FrameworkElement>().FirstOrDefault(e => Text(e) == target && Shown(e));
             if (element == null)
             {
                 Phone.Print("[shell] nothing to tap named " + target);

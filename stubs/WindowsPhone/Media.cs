@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Controls;
 using System.Windows.Markup;
@@ -234,8 +235,7 @@ namespace System.Windows.Media.Imaging
         /// </summary>
         public void Render(UIElement element, Transform transform)
         {
-            List<string> texts = new List<string>();
-            CollectTexts(element, texts);
+            IEnumerable<string> texts = WindowsPhone.Phone.Tree(element).OfType<TextBlock>().Select(t => " \"" + t.Text + "\"");
             WindowsPhone.Phone.Print(string.Format("[render] {0}x{1}{2}", PixelWidth, PixelHeight, string.Concat(texts)));
             Brush background = element is Panel ? ((Panel)element).Background : element is Control ? ((Control)element).Background : null;
             SolidColorBrush solid = background as SolidColorBrush;
@@ -248,19 +248,6 @@ namespace System.Windows.Media.Imaging
             for (int i = 0; i < Pixels.Length; i++)
             {
                 Pixels[i] = argb;
-            }
-        }
-
-        private static void CollectTexts(UIElement element, List<string> texts)
-        {
-            TextBlock textBlock = element as TextBlock;
-            if (textBlock != null)
-            {
-                texts.Add(" \"" + textBlock.Text + "\"");
-            }
-            foreach (UIElement child in element.VisualChildren)
-            {
-                CollectTexts(child, texts);
             }
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the phone itself, as the phone shell (stubs/PhoneHost) and the tests drive it: the UI thread,
 // the screen and its orientation, whether there is a camera, whether it is shaken, and where printed lines go.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -135,6 +136,19 @@ namespace WindowsPhone
         {
             Thread.Sleep(milliseconds);
             Invoke(() => { });
+        }
+
+        /// <summary>The element and everything in it, depth first, as the screen holds them.</summary>
+        public static IEnumerable<UIElement> Tree(UIElement root)
+        {
+            yield return root;
+            foreach (UIElement child in root.VisualChildren)
+            {
+                foreach (UIElement element in Tree(child))
+                {
+                    yield return element;
+                }
+            }
         }
 
         /// <summary>True while the phone is being shaken; the accelerometer then reports it moving.</summary>

@@ -42,7 +42,7 @@ namespace PPWPMath.Tests
                 Assert.Same(field, page.FindName(name));
             }
 
-            HashSet<string> attached = new HashSet<string>(Phone.Invoke(() => Shell.Tree(page).SelectMany(Handlers)).Where(d => d.Target == page).Select(d => d.Method.Name));
+            HashSet<string> attached = new HashSet<string>(Phone.Invoke(() => Phone.Tree(page).SelectMany(Handlers)).Where(d => d.Target == page).Select(d => d.Method.Name));
             IEnumerable<string> handlers = markup.Descendants().Attributes().Where(a => page.GetType().GetMethod(a.Value, BindingFlags.Instance | BindingFlags.NonPublic) != null).Select(a => a.Value);
             Assert.All(handlers, handler => Assert.Contains(handler, attached));
             TestPhone.Home();
