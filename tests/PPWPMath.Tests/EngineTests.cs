@@ -101,6 +101,23 @@ namespace PPWPMath.Tests
         }
 
         [Fact]
+        public void RemovingABridgeThatWasNeverInitializedClearsIt()
+        {
+            FieldInfo instance = typeof(NativeRecognizerBridge).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic);
+            object app = instance.GetValue(null);
+            try
+            {
+                instance.SetValue(null, Activator.CreateInstance(typeof(NativeRecognizerBridge), true));
+                NativeRecognizerBridge.RemoveInstance();
+                Assert.Null(instance.GetValue(null));
+            }
+            finally
+            {
+                instance.SetValue(null, app);
+            }
+        }
+
+        [Fact]
         public void TerminateCancelsTheWorkQueuedBehindIt()
         {
             callback.Gate = new ManualResetEventSlim();

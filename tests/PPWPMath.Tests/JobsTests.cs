@@ -1,11 +1,13 @@
 // One test a job of the app, driven through the phone shell as a user drives it from the README's start.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -16,8 +18,15 @@ using Newtonsoft.Json.Linq;
 using PhoneHost;
 using PPWPMathTileAgent;
 using SkiaSharp;
+using SolnoDor;
+using SolnoDor.Hardware.Camera;
+using SolnoDor.Hardware.Camera.Focus;
+using SolnoDor.UserControls;
+using Windows.Foundation;
+using Windows.Phone.Media.Capture;
 using WindowsPhone;
 using Xunit;
+using Size = Windows.Foundation.Size;
 
 namespace PPWPMath.Tests
 {
@@ -77,6 +86,24 @@ namespace PPWPMath.Tests
         }
 
         [Fact]
+        public void ContinuousScanningAlsoHandsTheResultToThePage()
+        {
+            MainPage main = TestPhone.Home();
+            int count = Phone.Invoke(() => main.HistoryItems.Count);
+            App.GarteLixSettings.RecognitionMode = RecognitionMode.SEGMENTATION;
+            try
+            {
+                Scan("add(const(4);mul(const(5);const(6)))");
+            }
+            finally
+            {
+                App.GarteLixSettings.RecognitionMode = RecognitionMode.SingleScan;
+            }
+            Assert.Equal("4+5×6=34", Phone.Invoke(() => main.HistoryItems[0].Title));
+            Assert.Equal(count + 1, Phone.Invoke(() => main.HistoryItems.Count));
+        }
+
+        [Fact]
         public void ShakingHidesTheResultUntilThePhoneIsStill()
         {
             MainPage main = TestPhone.Home();
@@ -92,6 +119,45 @@ namespace PPWPMath.Tests
             TestPhone.Run("scan");
             Assert.DoesNotContain("[sound]", TestPhone.Since(mark));
             Assert.Equal(count, Phone.Invoke(() => main.HistoryItems.Count));
+        }
+
+        /// <summary>A camera whose focus answers come from the test.</summary>
+        private sealed class FocusingCamera : ICameraCaptureDevice
+        {
+            public Func<CameraFocusStatus> Focus;
+            public Size PreviewResolution { get { return new Size(640, 480); } }
+            public uint SensorRotationInDegrees { get { return 90; } }
+            public CameraSensorLocation SensorLocation { get { return CameraSensorLocation.Back; } }
+            public event TypedEventHandler<ICameraCaptureDevice, object> PreviewFrameAvailable { add { } remove { } }
+            public void GetPreviewBufferArgb(int[] pixels) { }
+            public Task<CameraFocusStatus> FocusAsync() { return Task.FromResult(Focus()); }
+            public void SetProperty(Guid propertyId, object value) { }
+            public Task SetPreviewResolutionAsync(Size value) { return Task.CompletedTask; }
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void FocusIsAskedForAgainAfterNoCameraAnExceptionOrAFailure()
+        {
+            MainPage main = TestPhone.Home();
+            AutoFocusManager focus = new AutoFocusManager(null);
+            focus.SetCameraManager((CameraManager)typeof(BaseCameraControl).GetField("mCameraManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(main.mGarteLix));
+            Phone.Invoke(() => focus.DoAutofocus(true));
+            Assert.False(focus.IsAutofocusing());
+
+            FocusingCamera camera = new FocusingCamera { Focus = () => { throw new InvalidOperationException("camera busy"); } };
+            focus.SetCamera(camera);
+            Phone.Invoke(() => focus.DoAutofocus(true));
+            Assert.False(focus.IsAutofocusing());
+
+            // A failed focus waits half a second before it asks again, without holding the UI thread.
+            int answers = 0;
+            camera.Focus = () => ++answers == 1 ? CameraFocusStatus.NotLocked : CameraFocusStatus.Locked;
+            Stopwatch watch = Stopwatch.StartNew();
+            Phone.Invoke(() => focus.DoAutofocus(true));
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 400);
+            TestPhone.WaitFor(() => focus.IsCameraFocused());
+            Assert.Equal(2, answers);
         }
 
         [Fact]
@@ -231,6 +297,7 @@ namespace PPWPMath.Tests
                 Assert.Contains("TextBlock mNotSupported \"The camera is not supported on this device.\" @", shown);
                 Assert.Contains("GarteLixControl mGarteLix collapsed", shown);
                 Assert.Contains("[appbar] buttons: help |", shown);
+                Assert.False(Phone.Invoke(() => ((MainPage)Shell.Page).mGarteLix.IsInitialized));
             }
             finally
             {

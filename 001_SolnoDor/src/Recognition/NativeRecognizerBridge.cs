@@ -82,10 +82,12 @@ namespace SolnoDor.Recognition
         {
             if (instance != null)
             {
-                // Blocks the caller until the terminate job has run on the worker thread. If the
-                // bridge was never initialized, the task is already faulted and Wait throws an
-                // AggregateException before the instance is cleared.
-                instance.Terminate().Wait();
+                // Blocks the caller until the terminate job has run on the worker thread. A bridge
+                // that was never initialized has no worker to terminate and is just cleared.
+                if (instance.IsInitialized)
+                {
+                    instance.Terminate().Wait();
+                }
                 instance = null;
 
                 Log.Info("Native Recognizer Bridge is terminating").Write();

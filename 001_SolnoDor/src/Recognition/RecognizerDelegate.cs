@@ -153,9 +153,9 @@ namespace SolnoDor.Recognition
         public void OnRecognitionStarted()
         {
 	        mOcrInProgress = true;
-			if (mStatistics != null) {
-				// Pushes only when statistics are on, matching the Profiler.end call inside the
-				// statistics branch below.
+			if (mStatistics != null && mGarteLixMode == RecognitionMode.SEGMENTATION) {
+				// Pushes only when statistics are on in segmentation mode, matching the
+				// Profiler.end call inside the segmentation branch below.
 				Profiler.start();
 			}
         }

@@ -367,6 +367,11 @@ namespace SolnoDor.UserControls
             }
 
             mDeviceManager = null;
+
+            // InitializeCamera and InitializeCanvas add these again when the control is initialized.
+            CameraViewFinderCanvas.Tap -= new EventHandler<GestureEventArgs>(viewFinderCanvas_Tap);
+            mOrientationListeners.Remove(mCameraBrushManager);
+            mOrientationListeners.Remove(mOverlayManager);
         }
 
         public virtual void InitializeControl(PageOrientation initialPageOrientation)
@@ -376,10 +381,11 @@ namespace SolnoDor.UserControls
             mPageOrientation = initialPageOrientation;
 
             // Whether autofocus is required is decided by the subclass; on an unsupported device
-            // the camera is never created. mDeviceManager stays set, so a later arrange still
-            // attempts camera setup.
+            // the camera is never created. mDeviceManager is cleared, so a later arrange does not
+            // attempt camera setup either.
             if (!mDeviceManager.IsDeviceSupported(RequireAutofocusFeature()))
             {
+                mDeviceManager = null;
                 HandleNotSupportedError();
                 return;
             }
@@ -441,6 +447,8 @@ namespace SolnoDor.UserControls
             catch (Exception e)
             {
                 Log.Error("Camera init failed: {0}", e.Message).Write();
+                // No later arrange retries; the next InitializeControl does.
+                mDeviceManager = null;
                 HandleNotSupportedError();
                 return;
             }

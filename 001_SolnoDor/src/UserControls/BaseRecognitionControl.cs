@@ -498,6 +498,13 @@ namespace SolnoDor.UserControls
         public sealed override void TerminateControl()
         {
             base.TerminateControl();
+            if (mNativeRecognizer != null)
+            {
+                // The shared recognizer lets go of this control; InitializeNative installs a new
+                // callback and delegate.
+                mNativeRecognizer.Callback = null;
+                mNativeRecognizer.Delegate = null;
+            }
         }
 
         /// <summary>

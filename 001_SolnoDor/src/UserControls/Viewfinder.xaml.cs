@@ -308,8 +308,10 @@ namespace SolnoDor.UserControls {
 
 			} else {
 				// Without animation the lines jump to the new quad, and the color target is not
-				// applied.
+				// applied. The storyboard is stopped first, so the values it holds from its last run
+				// no longer cover the lines' own coordinates.
 				mCurrentQuad = newQuad;
+				mStoryboard.Stop();
 				PositionLinesToCurrentQuad();
 			}
 

@@ -151,7 +151,7 @@ namespace SolnoDor.Hardware.Camera
                 // assert that our preview resolution is OK
                 int numPreviewPixels = (int)(mCurrentPreviewSize.Width * mCurrentPreviewSize.Height);
                 // This is a separate minimum from the chooser's 480*480. Falling below it throws
-                // inside the try, so the caller only sees false and mCamera stays open.
+                // inside the try, so the caller only sees false and mCamera is closed below.
                 int minAllowedVideoResolution = mCameraSettings.MinAllowedVideoResolution;
                 if (numPreviewPixels < minAllowedVideoResolution) {
                     throw new ArgumentException("Camera preview resolution too low");
@@ -160,6 +160,11 @@ namespace SolnoDor.Hardware.Camera
                 return true;
             } catch (System.Exception e) {
                 Log.Error("Could not open camera: " + e.Message).Write();
+                if (mCamera != null)
+                {
+                    mCamera.Dispose();
+                    mCamera = null;
+                }
                 return false;
             }
         }

@@ -84,8 +84,13 @@ namespace SolnoDor.UserControls.GarteLix
                     // simple delegate
                     Deployment.Current.Dispatcher.BeginInvoke(delegate()
                     {
-                        // In continuous mode no events are raised from here. Recognition state is
-                        // reset and frame grabbing resumes so the next slip can be scanned.
+                        // In continuous mode a valid result goes to the host's scan-done handlers.
+                        // Then recognition state is reset and frame grabbing resumes so the next
+                        // slip can be scanned.
+                        if (dataList.Any(rd => rd.IsValid))
+                        {
+                            HandleSuccessfulRecognition(dataList);
+                        }
                         mGarteLixControl.ResetRecognitionState();
 
                         // resume frame grabber

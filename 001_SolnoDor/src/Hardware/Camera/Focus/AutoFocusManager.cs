@@ -106,14 +106,12 @@ namespace SolnoDor.Hardware.Camera.Focus {
                 // If autofocus is not in progress, then request an autofocus:
                 //       After we requested autofocus, execute callback OnAutoFocus of user
                 if (!mAutofocusInProgress) {
-                    // The flag is set before the guard check. If the guard below fails or
-                    // FocusAsync throws, no callback runs, so the flag stays true and later
-                    // requests are ignored until SetCamera clears it.
-                    mAutofocusInProgress = true;
-
+                    // The flag is set only once the guard below passes. If FocusAsync throws, no
+                    // callback runs, so the catch clears the flag and a later request can focus.
                     Log.Info("Requesting autofocus...").Write();
                     try {
                         if (mCamera != null && userCallback != null && mCameraManager != null && mCameraManager.IsPreviewActive()) {
+                            mAutofocusInProgress = true;
                             CameraFocusStatus focusStatus = await mCamera.FocusAsync();
                             if (focusStatus == CameraFocusStatus.Locked) {
                                 Log.Info("Focus locked").Write();
@@ -133,6 +131,7 @@ namespace SolnoDor.Hardware.Camera.Focus {
 
                     } catch (Exception e) {
                         Log.Info("Autofocus failed due to exception: {0}", e.Message).Write();
+                        mAutofocusInProgress = false;
                     }
                 }
             }
@@ -197,7 +196,7 @@ namespace SolnoDor.Hardware.Camera.Focus {
             return mFocusPaused;
         }
 
-        public void OnAutoFocus(bool success, ICameraCaptureDevice camera) {
+        public async void OnAutoFocus(bool success, ICameraCaptureDevice camera) {
             mAutofocusInProgress = false;
             // The in-progress flag is cleared before any retry, so the forced DoAutofocus below is
             // not ignored.
@@ -215,9 +214,9 @@ namespace SolnoDor.Hardware.Camera.Focus {
                         mStatusView.DisplayAutofocusFailed();
                     }
 
-                    // This blocks the calling thread for 500 ms before retrying. Retries continue
-                    // until focus succeeds or focusing is paused.
-                    System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(AF_FAIL_TIMEOUT_INTERVAL));
+                    // This waits 500 ms, without blocking the calling thread, before retrying.
+                    // Retries continue until focus succeeds or focusing is paused.
+                    await System.Threading.Tasks.Task.Delay(TimeSpan.FromMilliseconds(AF_FAIL_TIMEOUT_INTERVAL));
                     DoAutofocus(true);
                 }
             }
