@@ -263,7 +263,7 @@ namespace PPWPMath
             writer.WritePropertyName("osPlatformVersion");
             writer.WriteValue(Environment.OSVersion.Platform.ToString());
             writer.WritePropertyName("osVersion");
-            writer.WriteValue(string.Format("{0}.{1}.{2}.{3}.{4}", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.MajorRevision, Environment.OSVersion.Version.Minor, Environment.OSVersion.Version.MinorRevision, Environment.OSVersion.Version.Build));
+            writer.WriteValue(Environment.OSVersion.Version.ToString());
             writer.WritePropertyName("manufacturer");
             writer.WriteValue(DeviceStatus.DeviceManufacturer);
             writer.WritePropertyName("device");

@@ -667,7 +667,11 @@ namespace PPWPMath
         protected void SoundNotification()
         {
             StreamResourceInfo sri = Application.GetResourceStream(new Uri("Assets/Recognition.wav", UriKind.Relative));
-            SoundEffect soundEffect = SoundEffect.FromStream(sri.Stream);
+            SoundEffect soundEffect;
+            using (sri.Stream)
+            {
+                soundEffect = SoundEffect.FromStream(sri.Stream);
+            }
             // XNA sound playback from a Silverlight app needs the XNA dispatcher to be pumped
             // before Play.
             FrameworkDispatcher.Update();

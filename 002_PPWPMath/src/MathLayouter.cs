@@ -587,8 +587,11 @@ namespace PPWPMath
                 case MathStepNodeType.Order:
                     // The base's own layout node carries the exponent, so the map entry for this
                     // Order node and for its first child point to the same layout node, and a
-                    // highlight on either colours both.
+                    // highlight on either colours both. A base that already has an exponent is
+                    // put in parentheses, which carry this one.
                     ExponentMathLayoutNode node2 = node.Children.First().Layout(map);
+                    if (node2.Exponent != null)
+                        node2 = new ParenthesisMathLayoutNode() { Child = node2 };
                     node2.Exponent = node.Children.Last().Layout(map);
                     return map.AddMapPassthrough(node, node2);
                 case MathStepNodeType.SquareRoot:

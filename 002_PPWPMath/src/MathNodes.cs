@@ -101,12 +101,14 @@ namespace PPWPMath
 		protected double ExponentMargin { set; get; }
 
 		/// <summary>
-		/// With no Exponent, ExponentMargin keeps its previous value, which starts at 0.
+		/// With no Exponent, ExponentMargin is 0, also when an earlier Measure had an exponent.
 		/// </summary>
 		protected void MeasureExponent ()
 		{
-			if (Exponent == null)
+			if (Exponent == null) {
+				ExponentMargin = 0;
 				return;
+			}
 
 			Exponent.FontWeight = FontWeight;
 			// At the default size of 30, the exponent is drawn at 22.5.
@@ -341,8 +343,8 @@ namespace PPWPMath
 
 
 	/// <summary>
-	/// Over is stacked above a rule, with Under below it. Both are centred on the width of the
-	/// wider one.
+	/// Over is stacked above a rule, with Under below it. Both are centred on the rule, which is
+	/// as wide as the wider one.
 	/// </summary>
 	public class FractMathLayoutNode : ExponentMathLayoutNode
 	{
@@ -352,7 +354,7 @@ namespace PPWPMath
 			get {
 				// Subtracting Origin.Y undoes the parent's addition in Render, so Over starts at
 				// the top of the content, below the exponent margin.
-				return new Point (Size.Width / 2 - Over.Size.Width / 2, ExponentMargin - Origin.Y);
+				return new Point (Split.X2 / 2 - Over.Size.Width / 2, ExponentMargin - Origin.Y);
 			}
 		}
 
@@ -360,7 +362,7 @@ namespace PPWPMath
 
 		public Point UnderOffset {
 			get {
-				return new Point (Size.Width / 2 - Under.Size.Width / 2, Over.Size.Height + Split.ActualHeight + ExponentMargin - Origin.Y);
+				return new Point (Split.X2 / 2 - Under.Size.Width / 2, Over.Size.Height + Split.StrokeThickness + ExponentMargin - Origin.Y);
 			}
 		}
 
@@ -390,10 +392,10 @@ namespace PPWPMath
 			Split.X2 = Math.Max (Over.Size.Width, Under.Size.Width);
 			Split.Y2 = Split.Y1;
 
-			Size = new Size (Split.X2, Over.Size.Height + Split.ActualHeight + Under.Size.Height);
+			Size = new Size (Split.X2, Over.Size.Height + Split.StrokeThickness + Under.Size.Height);
 			// The anchor is placed above the rule by 0.8 × FontSize, which is 24 at a font size of
 			// 30, so the fraction lines up with neighbouring text.
-			Origin = new Point (0, Over.Size.Height + Split.ActualHeight - FontSize * 2.4 / 3);
+			Origin = new Point (0, Over.Size.Height + Split.StrokeThickness - FontSize * 2.4 / 3);
 
 			MeasureExponent ();
 

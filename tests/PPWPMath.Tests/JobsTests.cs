@@ -1,5 +1,6 @@
 // One test a job of the app, driven through the phone shell as a user drives it from the README's start.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -224,6 +225,27 @@ namespace PPWPMath.Tests
             Assert.Equal("Step 2", Text("mCurrentStep"));
             TestPhone.Run("tap mButtonFeedback");
             Assert.IsType<FeedbackPage>(Phone.Invoke(() => Shell.Page));
+        }
+
+        [Fact]
+        public void StepsKeepTheExponentOfAPowerBaseAndCentreAFractionOnItsRule()
+        {
+            TestPhone.Start();
+            Func<string, Canvas> draw = expression => Phone.Invoke(() =>
+            {
+                ExponentMathLayoutNode node = MathLayouter.Layout(new MathResult(expression).Steps.First().Right, (Dictionary<MathStepNode, ExponentMathLayoutNode>)null);
+                node.Measure();
+                Canvas canvas = new Canvas();
+                node.Render(canvas);
+                return canvas;
+            });
+            Assert.Equal(new[] { "2", "3", "2" }, draw("pow(pow(const(2);const(3));const(2))").Children.OfType<TextBlock>().Select(t => t.Text));
+
+            Canvas fraction = draw("pow(over(const(2);const(3));const(2))");
+            System.Windows.Shapes.Line rule = fraction.Children.OfType<System.Windows.Shapes.Line>().Single();
+            TextBlock over = fraction.Children.OfType<TextBlock>().First();
+            // Within the numerator's own padding (half a pixel on the left, one on the right).
+            Assert.InRange(Canvas.GetLeft(over) + over.ActualWidth / 2 - (Canvas.GetLeft(rule) + rule.X2 / 2), -1, 1);
         }
 
         [Fact]
