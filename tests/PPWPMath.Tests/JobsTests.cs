@@ -1,6 +1,5 @@
 // One test a job of the app, driven through the phone shell as a user drives it from the README's start.
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -233,10 +232,8 @@ namespace PPWPMath.Tests
             TestPhone.Start();
             Func<string, Canvas> draw = expression => Phone.Invoke(() =>
             {
-                ExponentMathLayoutNode node = MathLayouter.Layout(new MathResult(expression).Steps.First().Right, (Dictionary<MathStepNode, ExponentMathLayoutNode>)null);
-                node.Measure();
                 Canvas canvas = new Canvas();
-                node.Render(canvas);
+                new MathResult(expression).Steps.First().Right.Layout(canvas);
                 return canvas;
             });
             Assert.Equal(new[] { "2", "3", "2" }, draw("pow(pow(const(2);const(3));const(2))").Children.OfType<TextBlock>().Select(t => t.Text));
