@@ -144,16 +144,16 @@ namespace SolnoDor {
 
 			switch (logLvl) {
 				case Log.LogLevel.WarningsAndErrors:
-					return 0;
+					return (int)Log.LogLevel.WarningsAndErrors;
 
 				case Log.LogLevel.Information:
-					return 1;
+					return (int)Log.LogLevel.Information;
 
 				case Log.LogLevel.Debug:
-					return 2;
+					return (int)Log.LogLevel.Debug;
 
 				case Log.LogLevel.Verbose:
-					return 3;
+					return (int)Log.LogLevel.Verbose;
 			}
 
 			// An unknown value maps to -1, which is below every message level, so nothing is

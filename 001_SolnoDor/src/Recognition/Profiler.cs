@@ -18,8 +18,7 @@ namespace SolnoDor.Recognition
         {
             if (times.Count > 0)
             {
-                Int64 result = Environment.TickCount - times.Pop();
-                return result;
+                return Environment.TickCount - times.Pop();
             }
             else
             {

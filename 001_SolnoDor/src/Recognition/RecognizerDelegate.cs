@@ -20,10 +20,10 @@ namespace SolnoDor.Recognition
         private IViewFinder mViewFinder;
         private RecognizerImagesCallback mCallback;
 
-        public RecognizerDelegate(IViewFinder viewfinder, RecognizerImagesCallback callback, RecognizerSettings ppSettings) {
+        public RecognizerDelegate(IViewFinder viewfinder, RecognizerImagesCallback callback, RecognizerSettings settings) {
 			mViewFinder = viewfinder;
 			mCallback = callback;
-			mSettings = ppSettings;
+			mSettings = settings;
 			mGarteLixMode = mSettings.RecognitionMode;
 			// Statistics are gathered only for a valid mode; a null mStatistics turns off all the
 			// debug text.
@@ -32,8 +32,8 @@ namespace SolnoDor.Recognition
 			}
         }
 
-		public void setGarteLixSettings(RecognizerSettings ppSettings) {
-			mSettings = ppSettings;
+		public void setGarteLixSettings(RecognizerSettings settings) {
+			mSettings = settings;
 		}
 
 		public void OnDetectionStarted() {

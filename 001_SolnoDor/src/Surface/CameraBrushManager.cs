@@ -58,7 +58,7 @@ namespace SolnoDor.Surface
                 return;
             }
 
-            CompositeTransform transfer = null;
+            CompositeTransform transform = null;
 
             // Landscape-right and landscape-left use the same scale and differ only in rotation.
             if (orientation == PageOrientation.LandscapeRight)
@@ -72,7 +72,7 @@ namespace SolnoDor.Surface
                 // preview give 800/800 = 1 and 480/480 = 1, so the scale is 1.
                 double scale = (mPreviewScale == CameraPreviewScale.Uniform) ? Math.Min(vertical, horizontal) : Math.Max(vertical, horizontal);
 
-                transfer = new CompositeTransform()
+                transform = new CompositeTransform()
                 {
                     CenterX = 0.5,
                     CenterY = 0.5,
@@ -87,7 +87,7 @@ namespace SolnoDor.Surface
                 double vertical = PageSize.Width / mPreviewSize.Height;
                 double scale = (mPreviewScale == CameraPreviewScale.Uniform) ? Math.Min(vertical, horizontal) : Math.Max(vertical, horizontal);
 
-                transfer = new CompositeTransform()
+                transform = new CompositeTransform()
                 {
                     CenterX = 0.5,
                     CenterY = 0.5,
@@ -108,7 +108,7 @@ namespace SolnoDor.Surface
                 double scaleX = PageSize.Width / PageSize.Height * scale;
                 double scaleY = PageSize.Height / PageSize.Width * scale;
 
-                transfer = new CompositeTransform()
+                transform = new CompositeTransform()
                 {
                     CenterX = 0.5,
                     CenterY = 0.5,
@@ -123,7 +123,7 @@ namespace SolnoDor.Surface
             mLastOrientation = orientation;
             // For any other orientation the transform stays null, which clears the previous
             // transform.
-            mVideoBrush.RelativeTransform = transfer; // this line causes the
+            mVideoBrush.RelativeTransform = transform; // this line causes the
             // viewfinder to change size when the orientation changes
         }
 

@@ -17,7 +17,7 @@ namespace SolnoDor.Surface
         private int PortraitUpRotation;
         private int LandscapeLeftRotation = -90;
         private int LandscapeRightRotation = 90;
-        private FrameworkElement mDependendElement;
+        private FrameworkElement mDependentElement;
         private PageOrientation lastOrientation;
 
 
@@ -26,7 +26,7 @@ namespace SolnoDor.Surface
         /// </summary>
         public OverlayManager(FrameworkElement uiElement, PageOrientation initialOrientation)
         {
-            mDependendElement = uiElement;
+            mDependentElement = uiElement;
             lastOrientation = initialOrientation;
         }
 
@@ -38,29 +38,29 @@ namespace SolnoDor.Surface
                 return;
             }
 
-            CompositeTransform transfer = new CompositeTransform();
+            CompositeTransform transform = new CompositeTransform();
 
             if (orientation == PageOrientation.LandscapeRight)
             {
-                transfer.Rotation = LandscapeRightRotation;
+                transform.Rotation = LandscapeRightRotation;
                 // Rotating by 90 degrees about the top-left corner moves the element to negative
                 // X, so it is shifted right by its height.
-                transfer.TranslateX = mDependendElement.Height;
+                transform.TranslateX = mDependentElement.Height;
             }
             else if (orientation == PageOrientation.LandscapeLeft)
             {
-                transfer.Rotation = LandscapeLeftRotation;
+                transform.Rotation = LandscapeLeftRotation;
                 // Rotating by -90 degrees moves the element to negative Y, so it is shifted down
                 // by its width.
-                transfer.TranslateY = mDependendElement.Width;
+                transform.TranslateY = mDependentElement.Width;
             }
             else
             {
-                transfer.Rotation = PortraitUpRotation;
+                transform.Rotation = PortraitUpRotation;
             }
            
             lastOrientation = orientation;
-            mDependendElement.RenderTransform = transfer;
+            mDependentElement.RenderTransform = transform;
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace SolnoDor.UserControls
         {
 
             // horizontal and vertical scale
-            double scale = ((double)previewSize.Width / (double)previewSize.Height);
+            double scale = (previewSize.Width / previewSize.Height);
             if (PageOrientation == PageOrientation.PortraitUp || PageOrientation == PageOrientation.PortraitDown)
             {
                     

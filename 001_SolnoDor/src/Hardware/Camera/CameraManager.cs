@@ -146,7 +146,7 @@ namespace SolnoDor.Hardware.Camera
                 }
 
                 // set additional camera parameters, if required
-                PrepareCameraParameteres(mCamera);
+                PrepareCameraParameters(mCamera);
 
                 // assert that our preview resolution is OK
                 int numPreviewPixels = (int)(mCurrentPreviewSize.Width * mCurrentPreviewSize.Height);
@@ -435,7 +435,7 @@ namespace SolnoDor.Hardware.Camera
         /// Setup Additional Camera Parameters e.g. (FPS and PictureResolution)
         /// </summary>
         /// <param name="camera"></param>
-        protected abstract void PrepareCameraParameteres(ICameraCaptureDevice camera);
+        protected abstract void PrepareCameraParameters(ICameraCaptureDevice camera);
 
         public bool IsDeviceShaking()
         {

@@ -50,7 +50,7 @@ namespace SolnoDor.Hardware.Camera
     /// Setup Additional Camera Parameters e.g. (FPS and PictureResolution)
     /// </summary>
     /// <param name="camera"></param>
-    protected override void PrepareCameraParameteres(ICameraCaptureDevice camera) {}
+    protected override void PrepareCameraParameters(ICameraCaptureDevice camera) {}
 
     protected override void CameraPreviewStarted()
     {

@@ -28,9 +28,9 @@ namespace SolnoDor.UserControls.GarteLix
             private GarteLixControl mGarteLixControl;
             
             // constructor
-            public GarteLixRecognitionCallback(GarteLixControl ppc)
+            public GarteLixRecognitionCallback(GarteLixControl control)
             {
-                mGarteLixControl = ppc;
+                mGarteLixControl = control;
             }
 
             #region IRecognitionCallback Members
@@ -50,17 +50,17 @@ namespace SolnoDor.UserControls.GarteLix
                     // simple delegate
                     Deployment.Current.Dispatcher.BeginInvoke(delegate()
                     {
-                        Boolean hasValidResult = dataList.Any(rd => !rd.IsEmpty && !rd.IsValid);
-                        if (hasValidResult)
+                        Boolean hasPartialResult = dataList.Any(rd => !rd.IsEmpty && !rd.IsValid);
+                        if (hasPartialResult)
                         {
                             mGarteLixControl.StartRecognitionTimeout();
                         }
-                        // Despite its name, this is true only when no entry is valid. It is also
-                        // true for an empty list, because All over no elements returns true. In
+                        // This is also true for an empty list, because All over no elements
+                        // returns true. In
                         // that case the result is reported as invalid and scanning resumes without
                         // handing anything to the host.
-                        Boolean allValid = dataList.All(rd => !rd.IsValid);
-                        if (allValid)
+                        Boolean noneValid = dataList.All(rd => !rd.IsValid);
+                        if (noneValid)
                         {
                             HandleInvalidRecognition(dataList);
                             

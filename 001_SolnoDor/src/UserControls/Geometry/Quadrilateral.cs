@@ -155,15 +155,15 @@ namespace SolnoDor.UserControls.Geometry
 			Point UpperLeftToRight = (mUpperRight - mUpperLeft) * kLineLengthPerc;
 			Point UpperLeftToLower = (mLowerLeft - mUpperLeft) * kLineLengthPerc;
 			Point LowerLeftToRight = (mLowerRight - mLowerLeft) * kLineLengthPerc;
-			Point LowerRightToUpper = (mLowerRight - mUpperRight) * kLineLengthPerc;
+			Point UpperRightToLower = (mLowerRight - mUpperRight) * kLineLengthPerc;
 			float kMax = 400f;
 			kMax = Math.Min(kMax, UpperLeftToRight.Norm());
 			kMax = Math.Min(kMax, UpperLeftToLower.Norm());
 			kMax = Math.Min(kMax, LowerLeftToRight.Norm());
-			kMax = Math.Min(kMax, LowerRightToUpper.Norm());
+			kMax = Math.Min(kMax, UpperRightToLower.Norm());
 			UpperLeftToRight = UpperLeftToRight.Clamp(kMax);
 			UpperLeftToLower = UpperLeftToLower.Clamp(kMax);
-			LowerRightToUpper = LowerRightToUpper.Clamp(kMax);
+			UpperRightToLower = UpperRightToLower.Clamp(kMax);
 			LowerLeftToRight = LowerLeftToRight.Clamp(kMax);
 			Point p0 = mUpperLeft + UpperLeftToRight;
 			mULeftToRight = new System.Windows.Shapes.Line();
@@ -185,9 +185,7 @@ namespace SolnoDor.UserControls.Geometry
 			mURightToLeft.Y1 = mUpperRight.Y;
 			mURightToLeft.X2 = p5.X;
 			mURightToLeft.Y2 = p5.Y;
-			// LowerRightToUpper runs from the upper right to the lower right corner, so adding it
-			// moves downward from the upper right.
-			Point p6 = mUpperRight + LowerRightToUpper;
+			Point p6 = mUpperRight + UpperRightToLower;
 			mURightToDown = new System.Windows.Shapes.Line();
 			mURightToDown.X1 = mUpperRight.X;
 			mURightToDown.Y1 = mUpperRight.Y;
@@ -205,7 +203,7 @@ namespace SolnoDor.UserControls.Geometry
 			mLLeftToRight.Y1 = mLowerLeft.Y;
 			mLLeftToRight.X2 = p3.X;
 			mLLeftToRight.Y2 = p3.Y;
-			Point p7 = mLowerRight - LowerRightToUpper;
+			Point p7 = mLowerRight - UpperRightToLower;
 			mLRightToUp = new System.Windows.Shapes.Line();
 			mLRightToUp.X1 = mLowerRight.X;
 			mLRightToUp.Y1 = mLowerRight.Y;
