@@ -28,7 +28,7 @@ namespace PPWPMath
 
             InitializeComponent();
 
-            #region " P h o n e - s p e c i f i c "
+            #region Phone-specific
             // The frame must exist before the language and tile setup below, because
             // InitializeLanguage sets properties on RootFrame.
             InitializePhoneApplication();

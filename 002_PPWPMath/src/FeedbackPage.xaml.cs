@@ -56,7 +56,7 @@ namespace PPWPMath
             mButtonSend.IsEnabled = mImage.Source != null || mComment.Text.Trim().Length > 0;
         }
 
-        private void SetImage(byte[] buffer, int width, int height, int channels, int step, double roiLeft, double roiTop, double roiRight, double roiBottom)
+        private void SetImage(byte[] buffer, int width, int height, int channels, int stride, double roiLeft, double roiTop, double roiRight, double roiBottom)
         {
             // ROI fractions are scaled crosswise, left and right by height and top and bottom by
             // width, because the source is read rotated a quarter turn. With height 480 and left
@@ -79,10 +79,10 @@ namespace PPWPMath
                     {
                         // Four bytes are read per pixel in B, G, R, A order, so channels must be
                         // at least 4.
-                        uint b = unchecked((uint)buffer[srcOffset]);
-                        uint g = unchecked((uint)buffer[srcOffset + 1]);
-                        uint r = unchecked((uint)buffer[srcOffset + 2]);
-                        uint a = unchecked((uint)buffer[srcOffset + 3]);
+                        uint b = buffer[srcOffset];
+                        uint g = buffer[srcOffset + 1];
+                        uint r = buffer[srcOffset + 2];
+                        uint a = buffer[srcOffset + 3];
                         // Packs into the ARGB int layout that WriteableBitmap.Pixels expects.
                         bitmap.Pixels[destOffset] = (int)b | (int)(g << 8) | (int)(r << 16) | (int)(a << 24);
                     }

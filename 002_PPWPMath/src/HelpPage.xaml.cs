@@ -278,30 +278,30 @@ namespace PPWPMath
 
         void InitializeStepsAnimation()
         {
-            DoubleAnimation doubleAnimation0 = new DoubleAnimation();
-            doubleAnimation0.Duration = new Duration(TimeSpan.FromMilliseconds(500));
-            doubleAnimation0.From = 1;
+            DoubleAnimation previousPulse = new DoubleAnimation();
+            previousPulse.Duration = new Duration(TimeSpan.FromMilliseconds(500));
+            previousPulse.From = 1;
             // Opacity dips to 0.4 and back instead of fading out completely.
-            doubleAnimation0.To = 0.4;
-            doubleAnimation0.AutoReverse = true;
-            doubleAnimation0.RepeatBehavior = new RepeatBehavior(2);
-            Storyboard.SetTarget(doubleAnimation0, mHelpPrevious);
-            Storyboard.SetTargetProperty(doubleAnimation0, new PropertyPath("Opacity"));
+            previousPulse.To = 0.4;
+            previousPulse.AutoReverse = true;
+            previousPulse.RepeatBehavior = new RepeatBehavior(2);
+            Storyboard.SetTarget(previousPulse, mHelpPrevious);
+            Storyboard.SetTargetProperty(previousPulse, new PropertyPath("Opacity"));
 
-            DoubleAnimation doubleAnimation1 = new DoubleAnimation();
+            DoubleAnimation nextPulse = new DoubleAnimation();
             // Starts at 2000 ms, after the "previous" pulse has finished its 500 ms × 2 (reverse)
             // × 2 (repeats). This makes the two buttons pulse in turn.
-            doubleAnimation1.BeginTime = TimeSpan.FromMilliseconds(2000);
-            doubleAnimation1.Duration = new Duration(TimeSpan.FromMilliseconds(500));
-            doubleAnimation1.From = 1;
-            doubleAnimation1.To = 0.4;
-            doubleAnimation1.AutoReverse = true;
-            doubleAnimation1.RepeatBehavior = new RepeatBehavior(2);
-            Storyboard.SetTarget(doubleAnimation1, mHelpNext);
-            Storyboard.SetTargetProperty(doubleAnimation1, new PropertyPath("Opacity"));
+            nextPulse.BeginTime = TimeSpan.FromMilliseconds(2000);
+            nextPulse.Duration = new Duration(TimeSpan.FromMilliseconds(500));
+            nextPulse.From = 1;
+            nextPulse.To = 0.4;
+            nextPulse.AutoReverse = true;
+            nextPulse.RepeatBehavior = new RepeatBehavior(2);
+            Storyboard.SetTarget(nextPulse, mHelpNext);
+            Storyboard.SetTargetProperty(nextPulse, new PropertyPath("Opacity"));
 
-            mStoryboardSteps.Children.Add(doubleAnimation0);
-            mStoryboardSteps.Children.Add(doubleAnimation1);
+            mStoryboardSteps.Children.Add(previousPulse);
+            mStoryboardSteps.Children.Add(nextPulse);
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace PPWPMath
 
         Canvas resultCanvas = new Canvas();
         CompositeTransform resultTransform = new CompositeTransform();
-        DateTime failed = DateTime.MinValue;
+        DateTime firstFailure = DateTime.MinValue;
 
         /// <summary>
         /// Isolated settings where the "Help shown" is stored
@@ -108,45 +108,45 @@ namespace PPWPMath
         {
             // scan window edges animation
             Duration duration = new Duration(TimeSpan.FromMilliseconds(2000.0));
-            DoubleAnimation da = new DoubleAnimation();
-            DoubleAnimation db = new DoubleAnimation();
-            DoubleAnimation dc = new DoubleAnimation();
-            DoubleAnimation dd = new DoubleAnimation();
+            DoubleAnimation fadeTop = new DoubleAnimation();
+            DoubleAnimation fadeLeft = new DoubleAnimation();
+            DoubleAnimation fadeRight = new DoubleAnimation();
+            DoubleAnimation fadeBottom = new DoubleAnimation();
 
-            da.Duration = duration;
-            da.From = 0.0;
-            da.To = 1.0;
+            fadeTop.Duration = duration;
+            fadeTop.From = 0.0;
+            fadeTop.To = 1.0;
 
-            db.Duration = duration;
-            db.From = 0.0;
-            db.To = 1.0;
+            fadeLeft.Duration = duration;
+            fadeLeft.From = 0.0;
+            fadeLeft.To = 1.0;
 
-            dc.Duration = duration;
-            dc.From = 0.0;
-            dc.To = 1.0;
+            fadeRight.Duration = duration;
+            fadeRight.From = 0.0;
+            fadeRight.To = 1.0;
 
-            dd.Duration = duration;
-            dd.From = 0.0;
-            dd.To = 1.0;
+            fadeBottom.Duration = duration;
+            fadeBottom.From = 0.0;
+            fadeBottom.To = 1.0;
 
             // Create a storyboard to apply the animation.
             Storyboard storyboard = new Storyboard();
             storyboard.Duration = duration;
-            storyboard.Children.Add(da);
-            storyboard.Children.Add(db);
-            storyboard.Children.Add(dc);
-            storyboard.Children.Add(dd);
+            storyboard.Children.Add(fadeTop);
+            storyboard.Children.Add(fadeLeft);
+            storyboard.Children.Add(fadeRight);
+            storyboard.Children.Add(fadeBottom);
 
             // Associates the animation with a specific object property.
-            Storyboard.SetTarget(da, mRectTop);
-            Storyboard.SetTarget(db, mRectLeft);
-            Storyboard.SetTarget(dc, mRectRight);
-            Storyboard.SetTarget(dd, mRectBottom);
+            Storyboard.SetTarget(fadeTop, mRectTop);
+            Storyboard.SetTarget(fadeLeft, mRectLeft);
+            Storyboard.SetTarget(fadeRight, mRectRight);
+            Storyboard.SetTarget(fadeBottom, mRectBottom);
 
-            Storyboard.SetTargetProperty(da, new PropertyPath("Opacity"));
-            Storyboard.SetTargetProperty(db, new PropertyPath("Opacity"));
-            Storyboard.SetTargetProperty(dc, new PropertyPath("Opacity"));
-            Storyboard.SetTargetProperty(dd, new PropertyPath("Opacity"));
+            Storyboard.SetTargetProperty(fadeTop, new PropertyPath("Opacity"));
+            Storyboard.SetTargetProperty(fadeLeft, new PropertyPath("Opacity"));
+            Storyboard.SetTargetProperty(fadeRight, new PropertyPath("Opacity"));
+            Storyboard.SetTargetProperty(fadeBottom, new PropertyPath("Opacity"));
 
             storyboard.Begin();
         }
@@ -398,15 +398,15 @@ namespace PPWPMath
                 // A failed frame does not hide the overlay at once. The first failure only records
                 // its time, and the overlay is hidden once failures keep arriving for more than 2
                 // seconds. Any successful result resets this time to MinValue.
-                if (failed == DateTime.MinValue)
+                if (firstFailure == DateTime.MinValue)
                 {
-                    failed = DateTime.Now; // remember when we've first failed
+                    firstFailure = DateTime.Now; // remember when we've first failed
                     return;
                 }
                 else
                 {
                     // wait for 2 sec						
-                    TimeSpan span = DateTime.Now - failed;
+                    TimeSpan span = DateTime.Now - firstFailure;
                     if (span.TotalSeconds > 2.0)
                         HideOverlay();
                 }
@@ -424,15 +424,15 @@ namespace PPWPMath
                     mHideStoryboard = null; // cancel hiding of overlay
                 }
 
-                failed = DateTime.MinValue;
+                firstFailure = DateTime.MinValue;
 
                 // Measure the on-screen width of the recognized character size
-                Point onePx0 = mGarteLix.TransformPointCoordinateAbsolute(new Point(0, result.Size));
-                Point onePx1 = mGarteLix.TransformPointCoordinateAbsolute(new Point(0, 0));
+                Point sizePoint = mGarteLix.TransformPointCoordinateAbsolute(new Point(0, result.Size));
+                Point originPoint = mGarteLix.TransformPointCoordinateAbsolute(new Point(0, 0));
                 // This is the on-screen width, in pixels, of the recognised character size. It is
                 // measured as the distance between two transformed points that are result.Size
                 // apart, and it drives the overlay scale below.
-                double onePx = onePx0.X - onePx1.X;
+                double charSizePx = sizePoint.X - originPoint.X;
 
                 // MathLayouter colours are static and shared with other pages. They are saved
                 // here, overridden with red for the overlay, and restored after the storyboard
@@ -447,7 +447,7 @@ namespace PPWPMath
                 Point originalStepPosition2 = mGarteLix.TransformPointCoordinateROI(new Point(result.Box.Right, result.Box.Bottom));
                 Point originalEqualsPosition = mGarteLix.TransformPointCoordinateROI(new Point(result.Equals.X, result.Equals.Y));
 
-                ExponentMathLayoutNode mathFirst = MathLayouter.Layout(result.Steps.First().Right, (Dictionary<MathStepNode, ExponentMathLayoutNode>)null);
+                ExponentMathLayoutNode mathFirst = MathLayouter.Layout(result.Steps.First().Right);
                 ExponentMathLayoutNode mathLast = MathLayouter.LayoutWithEndEquals(result.Steps.Last().Right, null);
 
                 resultCanvas.Children.Clear();
@@ -495,53 +495,53 @@ namespace PPWPMath
 
                 DoubleAnimation daX = new DoubleAnimation();
                 DoubleAnimation daY = new DoubleAnimation();
-                DoubleAnimation daS1 = new DoubleAnimation();
-                DoubleAnimation daS2 = new DoubleAnimation();
+                DoubleAnimation daScaleX = new DoubleAnimation();
+                DoubleAnimation daScaleY = new DoubleAnimation();
 
                 DoubleAnimation daXOut = new DoubleAnimation();
                 DoubleAnimation daYOut = new DoubleAnimation();
-                DoubleAnimation daS1Out = new DoubleAnimation();
-                DoubleAnimation daS2Out = new DoubleAnimation();
+                DoubleAnimation daScaleXOut = new DoubleAnimation();
+                DoubleAnimation daScaleYOut = new DoubleAnimation();
 
                 daX.Duration = duration;
                 daY.Duration = duration;
-                daS1.Duration = duration;
-                daS2.Duration = duration;
+                daScaleX.Duration = duration;
+                daScaleY.Duration = duration;
                 daXOut.Duration = duration;
                 daYOut.Duration = duration;
-                daS1Out.Duration = duration;
-                daS2Out.Duration = duration;
+                daScaleXOut.Duration = duration;
+                daScaleYOut.Duration = duration;
 
                 // Create a storyboard to apply the animation.
                 Storyboard storyboard = new Storyboard();
                 storyboard.Duration = duration;
                 storyboard.Children.Add(daX);
                 storyboard.Children.Add(daY);
-                storyboard.Children.Add(daS1);
-                storyboard.Children.Add(daS2);
+                storyboard.Children.Add(daScaleX);
+                storyboard.Children.Add(daScaleY);
 
                 // Associates the animation with a specific object property.
                 Storyboard.SetTarget(daX, resultTransform);
                 Storyboard.SetTarget(daY, resultTransform);
-                Storyboard.SetTarget(daS1, resultTransform);
-                Storyboard.SetTarget(daS2, resultTransform);
+                Storyboard.SetTarget(daScaleX, resultTransform);
+                Storyboard.SetTarget(daScaleY, resultTransform);
 
                 Storyboard.SetTargetProperty(daX, new PropertyPath("TranslateX"));
                 Storyboard.SetTargetProperty(daY, new PropertyPath("TranslateY"));
-                Storyboard.SetTargetProperty(daS1, new PropertyPath("ScaleX"));
-                Storyboard.SetTargetProperty(daS2, new PropertyPath("ScaleY"));
+                Storyboard.SetTargetProperty(daScaleX, new PropertyPath("ScaleX"));
+                Storyboard.SetTargetProperty(daScaleY, new PropertyPath("ScaleY"));
 
                 Storyboard.SetTargetProperty(daXOut, new PropertyPath("TranslateX"));
                 Storyboard.SetTargetProperty(daYOut, new PropertyPath("TranslateY"));
-                Storyboard.SetTargetProperty(daS1Out, new PropertyPath("ScaleX"));
-                Storyboard.SetTargetProperty(daS2Out, new PropertyPath("ScaleY"));
+                Storyboard.SetTargetProperty(daScaleXOut, new PropertyPath("ScaleX"));
+                Storyboard.SetTargetProperty(daScaleYOut, new PropertyPath("ScaleY"));
 
                 // scale so the font is 2.2 times the recognized character size
                 double factor = 2.2;
                 // The layout is measured at font size 60, so this scale makes the drawn glyphs 2.2
-                // times the recognised character size. For example, onePx = 30 gives 30 * 2.2 / 60
+                // times the recognised character size. For example, charSizePx = 30 gives 30 * 2.2 / 60
                 // = 1.1.
-                double scale = onePx * factor / mathLast.FontSize;
+                double scale = charSizePx * factor / mathLast.FontSize;
 
                 bool fieldSelected = false;
                 // fieldSelected is always false here, so the overlay is centred horizontally on
@@ -566,15 +566,15 @@ namespace PPWPMath
                 // already visible, later results move and rescale it from its current state.
                 if (!mResultCanvas.Children.Contains(resultCanvas))
                 {
-                    daS1.From = 0;
-                    daS2.From = 0;
+                    daScaleX.From = 0;
+                    daScaleY.From = 0;
                     mResultCanvas.Children.Add(resultCanvas);
                 }
 
-                daS1Out.To = scale;
-                daS2Out.To = scale;
-                daS1.To = scale;
-                daS2.To = scale;
+                daScaleXOut.To = scale;
+                daScaleYOut.To = scale;
+                daScaleX.To = scale;
+                daScaleY.To = scale;
 
                 storyboard.Begin();
 

@@ -27,7 +27,7 @@ namespace PPWPMath
         public static Brush FunctionForeground = new SolidColorBrush(Color.FromArgb(255, 100, 100, 100));
         public static Brush LabelForeground = new SolidColorBrush(Color.FromArgb(100, 0, 0, 0));
         public static Brush ResultForeground = new SolidColorBrush(Color.FromArgb(255, 250, 104, 0));
-        public static Brush HighlighForeground = new SolidColorBrush(Color.FromArgb(255, 255, 40, 20));
+        public static Brush HighlightForeground = new SolidColorBrush(Color.FromArgb(255, 255, 40, 20));
         
         public static bool IsValid(this Rect rect)
         {
@@ -36,7 +36,7 @@ namespace PPWPMath
 
         public static void Layout(this MathStepNode step, Canvas canvas)
         {
-            ExponentMathLayoutNode layout = step.Layout((Dictionary<MathStepNode, ExponentMathLayoutNode>)null);
+            ExponentMathLayoutNode layout = step.Layout();
 
             layout.Measure();
             layout.Position = new Point(0, 0);
@@ -48,7 +48,7 @@ namespace PPWPMath
 
         public static void LayoutComplete(this MathResult result, Canvas canvas)
         {
-            double leftMax = 0;
+            double rightMax = 0;
             double eqOffMax = 0;
 
             List<Tuple<ExponentMathLayoutNode, double, bool>> layouts = new List<Tuple<ExponentMathLayoutNode, double, bool>>();
@@ -106,10 +106,10 @@ namespace PPWPMath
                                     node.Measure();
                                     double opOff = node.GetEqualsOperatorOffset();
                                     eqOffMax = Math.Max(eqOffMax, opOff);
-                                    // leftMax holds the widest part right of the "=" and eqOffMax
+                                    // rightMax holds the widest part right of the "=" and eqOffMax
                                     // the widest part left of it; together they give the canvas
                                     // width and the column where every "=" lines up.
-                                    leftMax = Math.Max(leftMax, node.Size.Width - opOff);
+                                    rightMax = Math.Max(rightMax, node.Size.Width - opOff);
                                     // false marks an intermediate row: it is drawn with a faint
                                     // "|" label and does not consume a step number.
                                     layouts.Add(new Tuple<ExponentMathLayoutNode, double, bool>(node, opOff, false));
@@ -133,7 +133,7 @@ namespace PPWPMath
                 layoutRight.Measure();
                 var off = layoutRight.GetEqualsOperatorOffset();
                 eqOffMax = Math.Max(eqOffMax, off);
-                leftMax = Math.Max(leftMax, layoutRight.Size.Width - off);
+                rightMax = Math.Max(rightMax, layoutRight.Size.Width - off);
                 // Rows are stored with their "=" offset so they can be shifted into alignment once
                 // the maximum offset over all rows is known; they cannot be placed during this
                 // first pass.
@@ -215,11 +215,11 @@ namespace PPWPMath
                 // CompositeTransform has no opacity property.
                 Storyboard.SetTarget(animOpacity, buffer);
 
-                Storyboard.SetTargetProperty(animTranslateX, new PropertyPath("TranslateX", new object[0]));
-                Storyboard.SetTargetProperty(animTranslateY, new PropertyPath("TranslateY", new object[0]));
-                Storyboard.SetTargetProperty(animScaleX, new PropertyPath("ScaleX", new object[0]));
-                Storyboard.SetTargetProperty(animScaleY, new PropertyPath("ScaleY", new object[0]));
-                Storyboard.SetTargetProperty(animOpacity, new PropertyPath("Opacity", new object[0]));
+                Storyboard.SetTargetProperty(animTranslateX, new PropertyPath("TranslateX"));
+                Storyboard.SetTargetProperty(animTranslateY, new PropertyPath("TranslateY"));
+                Storyboard.SetTargetProperty(animScaleX, new PropertyPath("ScaleX"));
+                Storyboard.SetTargetProperty(animScaleY, new PropertyPath("ScaleY"));
+                Storyboard.SetTargetProperty(animOpacity, new PropertyPath("Opacity"));
 
                 // starting translate Y position
                 animTranslateY.From = -50;
@@ -265,7 +265,7 @@ namespace PPWPMath
 
             // The canvas is sized for all rows up front, including those not yet revealed, so the
             // layout does not jump as steps appear.
-            canvas.Width = leftPadding + eqOffMax + leftMax;
+            canvas.Width = leftPadding + eqOffMax + rightMax;
             canvas.Height = top;
         }
 
@@ -517,9 +517,9 @@ namespace PPWPMath
                 case MathStepNodeType.Exp:
                     // e is drawn with its argument as a superscript, so the layout of exp(x) is e
                     // raised to x.
-                    ExponentMathLayoutNode node1 = new ConstMathLayoutNode() { Constant = "e" };
-                    node1.Exponent = node.Children.First().Layout(map);
-                    return map.AddMapPassthrough(node, node1);
+                    ExponentMathLayoutNode exponential = new ConstMathLayoutNode() { Constant = "e" };
+                    exponential.Exponent = node.Children.First().Layout(map);
+                    return map.AddMapPassthrough(node, exponential);
                 case MathStepNodeType.Factorial2:
                     return map.AddMapPassthrough(node, new UnaryMathLayoutNode()
                     {
@@ -589,11 +589,11 @@ namespace PPWPMath
                     // Order node and for its first child point to the same layout node, and a
                     // highlight on either colours both. A base that already has an exponent is
                     // put in parentheses, which carry this one.
-                    ExponentMathLayoutNode node2 = node.Children.First().Layout(map);
-                    if (node2.Exponent != null)
-                        node2 = new ParenthesisMathLayoutNode() { Child = node2 };
-                    node2.Exponent = node.Children.Last().Layout(map);
-                    return map.AddMapPassthrough(node, node2);
+                    ExponentMathLayoutNode baseLayout = node.Children.First().Layout(map);
+                    if (baseLayout.Exponent != null)
+                        baseLayout = new ParenthesisMathLayoutNode() { Child = baseLayout };
+                    baseLayout.Exponent = node.Children.Last().Layout(map);
+                    return map.AddMapPassthrough(node, baseLayout);
                 case MathStepNodeType.SquareRoot:
                     return map.AddMapPassthrough(node, new SquareRootMathLayoutNode()
                     {

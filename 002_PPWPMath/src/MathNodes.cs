@@ -57,7 +57,7 @@ namespace PPWPMath
 
 		public virtual void SetHighlight (Brush highlight, FontWeight weight)
 		{
-			Foreground = (highlight != null ? Foreground == null ? highlight : highlight : Foreground);
+			Foreground = (highlight != null ? highlight : Foreground);
 			FontWeight = weight;
 		}
 

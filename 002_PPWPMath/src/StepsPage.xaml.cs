@@ -28,16 +28,16 @@ namespace PPWPMath
         /// </summary>
         public class ExpressionInlinesBuilder : MathFormatter.ExpressionBuilder
         {
-            private Dictionary<MathStepNode, Color> param;
+            private Dictionary<MathStepNode, Color> parentColors;
             private Dictionary<MathStepNode, Color> result;
             private List<Color> colors;
             private int depth;
 
-            public ExpressionInlinesBuilder(List<Color> colors, Dictionary<MathStepNode, Color> param, Dictionary<MathStepNode, Color> result, int depth)
+            public ExpressionInlinesBuilder(List<Color> colors, Dictionary<MathStepNode, Color> parentColors, Dictionary<MathStepNode, Color> result, int depth)
             {
                 this.depth = depth;
                 this.colors = colors;
-                this.param = param;
+                this.parentColors = parentColors;
                 this.result = result;
             }
 
@@ -58,23 +58,23 @@ namespace PPWPMath
                         color = this.colors[StepsPage.rnd.Next() % this.colors.Count];
                         if (segment.node.Parent != null)
                         {
-                            if (this.param.ContainsKey(segment.node.Parent))
+                            if (this.parentColors.ContainsKey(segment.node.Parent))
                             {
-                                color = this.param[segment.node.Parent];
+                                color = this.parentColors[segment.node.Parent];
                             }
                             else
                             {
                                 // Keep drawing until the color is not already taken by another
                                 // parent, so sibling groups look different. This loop only ends if
-                                // the list has a color not yet in the parameter map.
+                                // the list has a color not yet in parentColors.
                                 do
                                 {
                                     color = this.colors[StepsPage.rnd.Next() % this.colors.Count];
-                                } while (this.param.ContainsValue(color));
+                                } while (this.parentColors.ContainsValue(color));
 
                                 // Remembering the color here makes later siblings of this parent
                                 // reuse it.
-                                this.param.Add(segment.node.Parent, color);
+                                this.parentColors.Add(segment.node.Parent, color);
                             }
                         }
                     }
@@ -240,10 +240,10 @@ namespace PPWPMath
                 // measured, so the measured size includes the heavier weight.
                 if (node == rightNode && step.Mutant != null && used.ContainsKey(step.Mutant))
                 {
-                    used[step.Mutant].SetHighlight(MathLayouter.HighlighForeground, FontWeights.Medium);
+                    used[step.Mutant].SetHighlight(MathLayouter.HighlightForeground, FontWeights.Medium);
                     if (step.Mutant.Origin != null && used.ContainsKey(step.Mutant.Origin))
                     {
-                        used[step.Mutant.Origin].SetHighlight(MathLayouter.HighlighForeground, FontWeights.Medium);
+                        used[step.Mutant.Origin].SetHighlight(MathLayouter.HighlightForeground, FontWeights.Medium);
                         used[step.Mutant.Origin].Measure();
                     }
                 }
@@ -374,22 +374,22 @@ namespace PPWPMath
         private void AddFade(Canvas buffer, double posFrom, double posTo, double alphaFrom, double alphaTo, EventHandler<Canvas> completed = null)
         {
             var time = new Duration(TimeSpan.FromMilliseconds(500));
-            var moveLeft = new DoubleAnimation() { EasingFunction = new QuadraticEase() { EasingMode = EasingMode.EaseOut }, Duration = time };
-            var fadeIn = new DoubleAnimation() { EasingFunction = new QuadraticEase() { EasingMode = EasingMode.EaseOut }, Duration = time };
+            var slide = new DoubleAnimation() { EasingFunction = new QuadraticEase() { EasingMode = EasingMode.EaseOut }, Duration = time };
+            var fade = new DoubleAnimation() { EasingFunction = new QuadraticEase() { EasingMode = EasingMode.EaseOut }, Duration = time };
             var storyboard = new Storyboard() { Duration = time };
-            storyboard.Children.Add(moveLeft);
-            storyboard.Children.Add(fadeIn);
+            storyboard.Children.Add(slide);
+            storyboard.Children.Add(fade);
             var transform = buffer.RenderTransform as CompositeTransform;
-            Storyboard.SetTarget(moveLeft, transform);
-            Storyboard.SetTarget(fadeIn, buffer);
-            Storyboard.SetTargetProperty(moveLeft, new PropertyPath("TranslateY"));
-            Storyboard.SetTargetProperty(fadeIn, new PropertyPath("Opacity"));
+            Storyboard.SetTarget(slide, transform);
+            Storyboard.SetTarget(fade, buffer);
+            Storyboard.SetTargetProperty(slide, new PropertyPath("TranslateY"));
+            Storyboard.SetTargetProperty(fade, new PropertyPath("Opacity"));
 
-            moveLeft.From = posFrom;
-            moveLeft.To = posTo;
+            slide.From = posFrom;
+            slide.To = posTo;
 
-            fadeIn.From = alphaFrom;
-            fadeIn.To = alphaTo;
+            fade.From = alphaFrom;
+            fade.To = alphaTo;
             if (completed != null)
             {
                 storyboard.Completed += (sender, args) => completed(sender, buffer);
