@@ -539,8 +539,8 @@ namespace PPWPMath
                 // scale so the font is 2.2 times the recognized character size
                 double factor = 2.2;
                 // The layout is measured at font size 60, so this scale makes the drawn glyphs 2.2
-                // times the recognised character size. For example, charSizePx = 30 gives 30 * 2.2 / 60
-                // = 1.1.
+                // times the recognised character size. For example, charSizePx = 30 gives
+                // 30 * 2.2 / 60 = 1.1.
                 double scale = charSizePx * factor / mathLast.FontSize;
 
                 bool fieldSelected = false;
